@@ -238,6 +238,7 @@ namespace DataDetachProtocolForMOM
                         {
                             sRetData = sRet;
                             bSucceed = true;
+                            segmentStates[segId] = SegmentState.SUCCESS;
                         }
 
                     }
