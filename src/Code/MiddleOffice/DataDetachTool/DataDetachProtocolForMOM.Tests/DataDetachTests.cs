@@ -94,6 +94,15 @@ namespace DataDetachProtocolForMOM.Tests
             Assert.Equal(data, gotFileBytes);
             Assert.True(GoneSoon(SizeRecord("taskA")), "size record left behind");
             Assert.True(GoneSoon(source), "isTemp source file left behind");
+
+            // 收件人含上级目录: 不得在消息目录之外建立、写入或移动文件
+            File.WriteAllBytes(source, data);
+            sender = new DataSender(receiver, "m1", "taskX", "hostA", source, false, log);
+            sender.MailBox = "../../escape";
+            gotPath = null;
+            Assert.False(Send(sender));
+            Assert.Null(gotPath);
+            Assert.Empty(Directory.GetFileSystemEntries(root, "*escape*", SearchOption.AllDirectories));
         }
 
         [Fact]
@@ -148,6 +157,13 @@ namespace DataDetachProtocolForMOM.Tests
             Assert.False(File.Exists(temp));
             Assert.False(File.Exists(SizeRecord("taskC")));
             Assert.False(File.Exists(message));
+
+            // 任务ID含目录分隔符: 不得删除或写入消息目录之外的文件
+            string outside = Path.Combine(root, "mom", "victim.mom");
+            File.WriteAllText(outside, "not the receiver's");
+            Assert.Equal(MOMErrorConst.MOM_BLOB_FALSE, receiver.SendSegment("m4", "../../victim", "hostC", "", 20, new byte[10], 0, null, false));
+            receiver.ClearTempMsgFile("../../victim");
+            Assert.Equal("not the receiver's", File.ReadAllText(outside));
         }
 
         [Fact]

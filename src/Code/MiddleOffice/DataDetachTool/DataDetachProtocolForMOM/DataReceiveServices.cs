@@ -189,6 +189,7 @@ namespace DataDetachProtocolForMOM
                     mu.ReleaseMutex();
                     fs.Close();
                 }
+                mu.Close();
 
                 if (nLength < DocumentSize)
                    return MOMErrorConst.MOM_BLOB_TRUE;
@@ -248,6 +249,9 @@ namespace DataDetachProtocolForMOM
         /// <returns>消息文件全路径</returns>
         private string GetFilePath(string MailboxTo, string MsgID,bool tempDir)
         {
+            //消息ID只能是文件名,不得含目录分隔符
+            if (MsgID != null && MsgID.IndexOfAny(new char[] { System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar }) >= 0)
+                return null;
             string sPath = GetPath(MailboxTo,tempDir);
             if (sPath == null)
                 return null;
@@ -298,6 +302,7 @@ namespace DataDetachProtocolForMOM
                 sPath += "\\";
             }
 
+            string sRootPath = sPath;
             if (MailboxTo != null && MailboxTo.Trim() != string.Empty)
             {
                 sPath = sPath + MailboxTo + "\\";
@@ -307,6 +312,9 @@ namespace DataDetachProtocolForMOM
 
             try
             {
+                //收件人目录不得超出消息目录
+                if (!System.IO.Path.GetFullPath(sPath).StartsWith(System.IO.Path.GetFullPath(sRootPath), StringComparison.Ordinal))
+                    return null;
                 if (!System.IO.Directory.Exists(sPath))
                     System.IO.Directory.CreateDirectory(sPath);
                 return sPath;
