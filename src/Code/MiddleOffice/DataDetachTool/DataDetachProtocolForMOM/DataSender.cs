@@ -88,7 +88,7 @@ namespace DataDetachProtocolForMOM
         {
             int i = int.Parse(Thread.CurrentThread.Name);
             bool bRes = UploadData(filePath, blocks[i].segmentStartId, blocks[i].numberOfSegments, blocks[i].totalSegments);
-            blocks[i].returnCode = (bRes == true ? 0 : -1);
+            blocks[i].returnCode = (bRes ? 0 : -1);
         }
 
         /// <summary>
@@ -105,7 +105,6 @@ namespace DataDetachProtocolForMOM
             {
                 BinaryReader data = new BinaryReader(stmData);
 
-                byte[] OneBlockSigned = signedHash;
                 byte[] OneBlockData;
                 long LocatePosition = 0;
                 try
@@ -124,7 +123,7 @@ namespace DataDetachProtocolForMOM
                 string sRet;
                 try
                 {
-                    sRet = receObj.SendSegment(msgId, taskId, host, MailboxTo, FileSize, OneBlockData, LocatePosition, OneBlockSigned, true);
+                    sRet = receObj.SendSegment(msgId, taskId, host, MailboxTo, FileSize, OneBlockData, LocatePosition, signedHash, true);
                     if (sRet == null || sRet == MOMErrorConst.MOM_BLOB_FALSE)
                     {
                         sRetData = MOMErrorConst.MOM_BLOB_FALSE;
@@ -191,69 +190,65 @@ namespace DataDetachProtocolForMOM
                 return false;
             }
 
-            byte[] signed = signedHash;
             bool isSuccess = true;
 
-            if (isSuccess)
+            while (segCount > 0)
             {
-                while (segCount > 0)
+                byte[] blockData;
+                long pos = fs.Position;
+
+                try
                 {
-                    byte[] blockData;
-                    long pos = fs.Position;
-
-                    try
-                    {
-                        blockData = data.ReadBytes(BlockSize);
-                    }
-                    catch (EndOfStreamException)
-                    {
-                        blockData = new byte[0];
-                    }
-                    catch (System.Exception e)
-                    {
-                        segmentStates[segId] = SegmentState.FAIL;
-                        m_log.WriteDebug(e.StackTrace);
-                        isSuccess = false;
-                        break;
-                    }
-                    string sRet;
-                    try
-                    {
-                        sRet = receObj.SendSegment(msgId, taskId, host, MailboxTo, FileSize, blockData, pos, signed, false);
-
-
-                        if (sRet == null || sRet == MOMErrorConst.MOM_BLOB_FALSE)
-                        {
-                            segmentStates[segId] = SegmentState.FAIL;
-                            sRetData = MOMErrorConst.MOM_BLOB_FALSE;
-                            bSucceed = false;
-                            fs.Close();
-                            return false;
-                        }
-                        if (sRet == MOMErrorConst.MOM_BLOB_TRUE)
-                        {
-                            segmentStates[segId] = SegmentState.SUCCESS;
-                        }
-                        else
-                        {
-                            sRetData = sRet;
-                            bSucceed = true;
-                            segmentStates[segId] = SegmentState.SUCCESS;
-                        }
-
-                    }
-                    catch (System.Exception e)
-                    {
-                        segmentStates[segId] = SegmentState.FAIL;
-                        m_log.WriteDebug(e.StackTrace);
-                        isSuccess = false;
-                        break;
-                    }
-                    segId++;
-                    segCount--;
-                    if (Interlocked.Increment(ref segmentsSent) == totalSegments)
-                        break;
+                    blockData = data.ReadBytes(BlockSize);
                 }
+                catch (EndOfStreamException)
+                {
+                    blockData = new byte[0];
+                }
+                catch (System.Exception e)
+                {
+                    segmentStates[segId] = SegmentState.FAIL;
+                    m_log.WriteDebug(e.StackTrace);
+                    isSuccess = false;
+                    break;
+                }
+                string sRet;
+                try
+                {
+                    sRet = receObj.SendSegment(msgId, taskId, host, MailboxTo, FileSize, blockData, pos, signedHash, false);
+
+
+                    if (sRet == null || sRet == MOMErrorConst.MOM_BLOB_FALSE)
+                    {
+                        segmentStates[segId] = SegmentState.FAIL;
+                        sRetData = MOMErrorConst.MOM_BLOB_FALSE;
+                        bSucceed = false;
+                        fs.Close();
+                        return false;
+                    }
+                    if (sRet == MOMErrorConst.MOM_BLOB_TRUE)
+                    {
+                        segmentStates[segId] = SegmentState.SUCCESS;
+                    }
+                    else
+                    {
+                        sRetData = sRet;
+                        bSucceed = true;
+                        segmentStates[segId] = SegmentState.SUCCESS;
+                    }
+
+                }
+                catch (System.Exception e)
+                {
+                    segmentStates[segId] = SegmentState.FAIL;
+                    m_log.WriteDebug(e.StackTrace);
+                    isSuccess = false;
+                    break;
+                }
+                segId++;
+                segCount--;
+                if (Interlocked.Increment(ref segmentsSent) == totalSegments)
+                    break;
             }
             fs.Close();
             return isSuccess;
@@ -362,7 +357,6 @@ namespace DataDetachProtocolForMOM
             long segmentsRemain = segmentsNums;
             try
             {
-                int thdOrder = 0;
                 for (int i = 0; i < threadCount && segmentsRemain > 0; ++i)
                 {
                     blocks[i] = new BlockInfo();
@@ -375,7 +369,6 @@ namespace DataDetachProtocolForMOM
                         blocks[i].numberOfSegments = segmentsRemain;
 
                     thds[i] = new Thread(new ThreadStart(UploadThread));
-                    thdOrder++;
                     thds[i].Name = i.ToString();
                     thds[i].Start();
 
