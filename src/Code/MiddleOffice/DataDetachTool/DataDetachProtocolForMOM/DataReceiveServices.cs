@@ -265,8 +265,7 @@ namespace DataDetachProtocolForMOM
             if(tempFileExtension==null ||
                 tempFileExtension.Trim().Length==0 )
                 tempFileExtension=".mom";
-            string fileExtension = tempFileExtension;
-            return sPath+ MsgID  + fileExtension;
+            return sPath + MsgID + tempFileExtension;
         }
 
         /// <summary>
