@@ -10,7 +10,7 @@ using Xunit;
 namespace DataDetachProtocolForMOM.Tests
 {
     /// <summary>
-    /// 按宿主的方式连接 DataSender 与 DataReceiveServices(见 ../shared/JOBS.md)
+    /// 按宿主的方式连接 DataSender 与 DataReceiveServices
     /// </summary>
     public class DataDetachTests : IDisposable
     {
